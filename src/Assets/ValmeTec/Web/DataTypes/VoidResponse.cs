@@ -1,0 +1,7 @@
+namespace Assets.ValmeTec.Web.DataTypes
+{
+    public class VoidResponse
+    {
+        public string error;
+    }
+}
