@@ -1,4 +1,4 @@
-using AssetBundleScriptableObject;
+using static AssetBundleScriptableObject;
 using easyar;
 using UnityEngine;
 

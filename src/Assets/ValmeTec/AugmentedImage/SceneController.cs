@@ -1,5 +1,5 @@
 using System;
-using AssetBundleScriptableObject;
+using static AssetBundleScriptableObject;
 using UnityEngine;
 using easyar;
 

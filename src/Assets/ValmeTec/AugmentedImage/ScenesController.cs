@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using easyar;
-using AssetBundleScriptableObject;
+using static AssetBundleScriptableObject;
 using UnityEngine;
 
 namespace Assets.ValmeTec.AugmentedImage
@@ -18,7 +18,7 @@ namespace Assets.ValmeTec.AugmentedImage
         [HideInInspector]
         public WorldRootController Root;
         [HideInInspector]
-        public AssetBundleScriptableObject.AssetBundleScriptableObject ScenesData;
+        public AssetBundleScriptableObject ScenesData;
 
         public event Action<ScenesController, SceneController> TargetFound;
         public event Action<ScenesController, SceneController> TargetLost;
@@ -33,7 +33,7 @@ namespace Assets.ValmeTec.AugmentedImage
             // Searched for only when not assigned in the inspector.
             Tracker = Tracker ?? FindObjectOfType<ImageTrackerFrameFilter>();
             Root = Root ?? FindObjectOfType<WorldRootController>();
-            ScenesData = AssetBundleStorage.GetAssetBundlePrefabsScripableObject(await Scene.CurrentScene.Data);
+            ScenesData = AssetBundleStorage.GetAssetBundlePrefabsScripableObject(await (System.Threading.Tasks.Task<AssetBundle>)Scene.CurrentScene.Data);
 
             foreach (var prefabDescription in ScenesData.PagesPrefabs)
             {

@@ -108,6 +108,16 @@ namespace Assets.ValmeTec.UIControllers
                     Scene.Profile.Load();
                 });
 
+                Btn_Settings.onClick.AddListener(() =>
+                {
+                    Scene.Settings.Load();
+                });
+
+                Btn_About.onClick.AddListener(() =>
+                {
+                    Scene.About.Load();
+                });
+
                 if (!easyar.MotionTrackerCameraDevice.isAvailable() && !easyar.ARKitCameraDevice.isAvailable() && !easyar.ARCoreCameraDevice.isAvailable())
                 {
                     Btn_Scan.GetComponent<Image>().sprite = NoARSupportErrorSprite;
@@ -192,7 +202,7 @@ namespace Assets.ValmeTec.UIControllers
 
                     // Each title's snapshots are shown in reverse of the order the server returns
                     // them.
-                    foreach (var item2 in item.screenshot.Reverse())
+                    foreach (var item2 in Enumerable.Reverse(item.screenshot))
                     {
                         var go = new GameObject(item.title);
                         var butt = go.AddComponent<Button>();
