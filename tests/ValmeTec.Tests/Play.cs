@@ -86,6 +86,7 @@ namespace ValmeTec.Tests
         {
             scene.Load();
             Player.Frame();
+            Player.Frame();
             return Object.FindObjectOfType<T>();
         }
 
