@@ -143,6 +143,16 @@ namespace ValmeTec.Example
                 line += raw.texture ? " [RawImage " + raw.texture.width + "x" + raw.texture.height + "]" : " [RawImage empty]";
             }
 
+            if (t.GetComponent<Image>()?.sprite is Sprite sprite)
+            {
+                line += " [Image " + sprite.name + "]";
+            }
+
+            if (t.GetComponent<Renderer>() is Renderer renderer)
+            {
+                line += " [" + renderer.GetType().Name + " " + (renderer.sharedMaterial ? renderer.sharedMaterial.name : "no material") + "]";
+            }
+
             if (t.GetComponent<Button>())
             {
                 line += " [Button]";
