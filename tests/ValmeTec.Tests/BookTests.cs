@@ -18,7 +18,7 @@ namespace ValmeTec.Tests
     {
         private static string StoredBundle => Path.Combine(Application.persistentDataPath, "1.assetbundle");
 
-        private static bool ScanReady(HomeUIController home)
+        internal static bool ScanReady(HomeUIController home)
         {
             var item = Object.FindObjectOfType<HomeUIControllerBookItemController>();
             return item && !item.Downloading && home.Btn_Scan.GetComponent<Image>().sprite.name == "Scan";
