@@ -47,11 +47,6 @@ namespace UnityEngine
         {
             return new Vector3(v.x, v.y, 0);
         }
-
-        public override string ToString()
-        {
-            return $"({x:F1}, {y:F1})";
-        }
     }
 
     public struct Vector3
@@ -83,11 +78,6 @@ namespace UnityEngine
         public static Vector3 Scale(Vector3 a, Vector3 b)
         {
             return new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-        }
-
-        public override string ToString()
-        {
-            return $"({x:F2}, {y:F2}, {z:F2})";
         }
     }
 
@@ -205,11 +195,6 @@ namespace UnityEngine
                 m._m[0] = m._m[5] = m._m[10] = m._m[15] = 1;
                 return m;
             }
-        }
-
-        public Vector4 GetRow(int row)
-        {
-            return new Vector4(this[row, 0], this[row, 1], this[row, 2], this[row, 3]);
         }
 
         public void SetRow(int row, Vector4 v)

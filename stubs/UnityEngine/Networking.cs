@@ -2,11 +2,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
-using UnityEngine.Networking;
 
 namespace UnityEngine.Networking
 {
@@ -25,7 +23,6 @@ namespace UnityEngine.Networking
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
         public string error { get; private set; }
-        public long responseCode { get; private set; }
         public bool isDone { get; private set; }
         public float downloadProgress => isDone ? 1 : _length > 0 ? (float)_read / _length : 0;
 
@@ -48,7 +45,7 @@ namespace UnityEngine.Networking
         /// </summary>
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            var operation = new UnityWebRequestAsyncOperation { webRequest = this };
+            var operation = new UnityWebRequestAsyncOperation();
             Task.Run(async () =>
             {
                 var body = new MemoryStream();
@@ -56,7 +53,6 @@ namespace UnityEngine.Networking
                 {
                     using (var response = await Client.SendAsync(BuildMessage(), HttpCompletionOption.ResponseHeadersRead))
                     {
-                        responseCode = (long)response.StatusCode;
                         _length = response.Content.Headers.ContentLength ?? 0;
                         var stream = await response.Content.ReadAsStreamAsync();
                         var buffer = new byte[16384];
@@ -65,9 +61,9 @@ namespace UnityEngine.Networking
                             body.Write(buffer, 0, n);
                         }
 
-                        if (responseCode >= 400)
+                        if ((int)response.StatusCode >= 400)
                         {
-                            error = "HTTP/1.1 " + responseCode + " " + response.ReasonPhrase;
+                            error = "HTTP/1.1 " + (int)response.StatusCode + " " + response.ReasonPhrase;
                         }
                     }
                 }
@@ -138,7 +134,6 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        public UnityWebRequest webRequest { get; internal set; }
     }
 
     public class DownloadHandler

@@ -74,7 +74,6 @@ namespace UnityEngine
 
         public static void Frame()
         {
-            Time.deltaTime = (float)_clock.Elapsed.TotalSeconds - Time.time;
             Time.time = (float)_clock.Elapsed.TotalSeconds;
             _context.Drain();
 
@@ -364,7 +363,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; internal set; }
-        public static float deltaTime { get; internal set; }
     }
 
     public static class Application

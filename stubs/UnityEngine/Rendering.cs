@@ -62,11 +62,8 @@ namespace UnityEngine
 
         public Material(Shader shader)
         {
-            this.shader = shader;
             name = shader?.name;
         }
-
-        public Shader shader { get; }
 
         public void SetTexture(string name, Texture value)
         {

@@ -40,9 +40,6 @@ namespace UnityEngine.UI
         {
             None,
             WidthControlsHeight,
-            HeightControlsWidth,
-            FitInParent,
-            EnvelopeParent,
         }
 
         public AspectMode aspectMode { get; set; }

@@ -123,8 +123,8 @@ namespace ValmeTec.Tests
             Assert.Contains("Unpacking", seen);
 
             Play.ClickLabel("lion.jpg");
-            Play.Until(() => tester.InstanceContainer.transform.childCount == 1);
-            var model = tester.InstanceContainer.transform.GetChild(0);
+            Transform model = null;
+            Play.Until(() => (model = tester.InstanceContainer.transform.Cast<Transform>().SingleOrDefault()) != null);
             var coloured = model.GetComponentsInChildren<Coloring3DTarget>().SelectMany(t => t.GetComponentsInChildren<MeshRenderer>()).ToList();
             Assert.Equal(2, coloured.Count);
             Assert.All(coloured, r => Assert.Same(tester.ColoringMaterial, r.sharedMaterial));

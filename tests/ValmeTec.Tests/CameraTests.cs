@@ -68,12 +68,13 @@ namespace ValmeTec.Tests
         }
 
         [Fact]
-        public void SaveUploadsTheSnapshotShowsThePreviewAndBringsTheButtonsBack()
+        public void ShareOffersTheScreenAndSaveUploadsItShowsThePreviewAndBringsTheButtonsBack()
         {
             var ui = OpenCamera();
             Object.FindObjectOfType<ImageTrackerFrameFilter>().Aim("horse", 1.7f);
             Play.Until(() => ui.BtnSave.gameObject.activeSelf);
 
+            Assert.Matches("Share sheet .*: image/jpg content://media/", Play.ClickPrinting("BtnShare"));
             Play.Click("BtnSave");
             Play.Until(() => ui.Screenshot_Preview.texture);
             Assert.False(ui.BtnBack.gameObject.activeSelf);
@@ -96,7 +97,7 @@ namespace ValmeTec.Tests
         }
 
         [Fact]
-        public void ViewerTogglesItsControlsSavesToTheGalleryGoesBackAndDeletes()
+        public void ViewerTogglesItsControlsSavesToTheGallerySharesGoesBackAndDeletes()
         {
             Play.Start();
             Play.Load<HomeUIController>(Scene.Home);
@@ -106,8 +107,9 @@ namespace ValmeTec.Tests
             Play.Click("Btn_Image");
             Assert.False(viewer.Rect_Controls.gameObject.activeSelf);
             Play.Click("Btn_Image");
-            Play.Click("Btn_Download");
+            Assert.StartsWith("Toast: Image saved: Screenshot_", Play.ClickPrinting("Btn_Download"));
             Assert.Single(Directory.GetFiles(Path.Combine(Application.persistentDataPath, "gallery")));
+            Assert.Matches("Share sheet .*: image/jpg content://media/", Play.ClickPrinting("Btn_Share"));
             Play.Click("Btn_Back");
             Player.Frame();
             Assert.Equal("Home", Player.LoadedScene);

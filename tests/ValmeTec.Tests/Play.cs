@@ -97,6 +97,26 @@ namespace ValmeTec.Tests
         }
 
         /// <summary>
+        /// What clicking the button prints, as the phone stand-in's share sheet and toasts.
+        /// </summary>
+        public static string ClickPrinting(string path)
+        {
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                Click(path);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            return output.ToString();
+        }
+
+        /// <summary>
         /// Clicks the active button whose label reads this text.
         /// </summary>
         public static void ClickLabel(string text)
