@@ -108,7 +108,7 @@ namespace ValmeTec.Example
             return DateTime.Now;
         }
 
-        private static string PathOf(Transform t)
+        public static string PathOf(Transform t)
         {
             return t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
         }

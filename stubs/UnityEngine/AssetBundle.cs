@@ -69,19 +69,18 @@ namespace UnityEngine
         public static AssetBundleCreateRequest LoadFromFileAsync(string path)
         {
             var request = new AssetBundleCreateRequest();
-            var assets = Read(File.ReadAllBytes(path));
             if (LoadedPaths.Contains(path))
             {
                 Debug.LogError("The AssetBundle '" + path + "' can't be loaded because another AssetBundle with the same files is already loaded.");
             }
-            else if (assets == null)
-            {
-                Debug.LogError("Unable to read header from archive file: " + path);
-            }
-            else
+            else if (Read(File.ReadAllBytes(path)) is JObject assets)
             {
                 LoadedPaths.Add(path);
                 request.assetBundle = new AssetBundle(path, assets);
+            }
+            else
+            {
+                Debug.LogError("Unable to read header from archive file: " + path);
             }
 
             Player.Post(request.Complete);

@@ -92,7 +92,7 @@ namespace ValmeTec.Tests
 
         public static void Click(string path)
         {
-            Assert.Contains(Object.FindObjectsOfType<Button>(), b => PathOf(b.transform).EndsWith(path));
+            Assert.Contains(Object.FindObjectsOfType<Button>(), b => Program.PathOf(b.transform).EndsWith(path));
             Program.Click(path);
         }
 
@@ -122,11 +122,6 @@ namespace ValmeTec.Tests
         public static void ClickLabel(string text)
         {
             Object.FindObjectsOfType<Button>().First(b => b.GetComponentInChildren<Text>()?.text == text).onClick.Invoke();
-        }
-
-        private static string PathOf(Transform t)
-        {
-            return t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
         }
 
         public class Probe : MonoBehaviour
