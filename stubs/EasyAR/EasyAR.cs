@@ -87,8 +87,6 @@ namespace easyar
     {
         public enum ActiveControlStrategy
         {
-            HideWhenNotTracking,
-            HideBeforeFirstFound,
             None,
         }
 
@@ -112,8 +110,6 @@ namespace easyar
     {
         public enum DataSource
         {
-            ImageFile,
-            TargetDataFile,
             Target,
         }
 

@@ -200,7 +200,7 @@ namespace ValmeTec.Server
                 var phone = r.Query["phoneNumber"].ToString();
                 if (phone == "")
                 {
-                    return Json(new { Success = false, Code = "isv.MOBILE_NUMBER_ILLEGAL", Message = "The phone number is empty" });
+                    return Json(new { Success = false, Code = "NO_PHONE", Message = "No phone number was given" });
                 }
 
                 var code = _smsCodes[phone] = _random.Next(100000, 1000000).ToString();

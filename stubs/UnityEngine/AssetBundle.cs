@@ -15,7 +15,7 @@ namespace UnityEngine
 {
     public class AssetBundle : Object
     {
-        private static readonly HashSet<string> LoadedPaths = new HashSet<string>();
+        internal static readonly HashSet<string> LoadedPaths = new HashSet<string>();
         private static readonly Dictionary<string, Type> Types = new Dictionary<string, Type>();
         private readonly JObject _assets;
         private readonly string _path;
@@ -71,7 +71,7 @@ namespace UnityEngine
             var request = new AssetBundleCreateRequest();
             if (LoadedPaths.Contains(path))
             {
-                Debug.LogError("The AssetBundle '" + path + "' can't be loaded because another AssetBundle with the same files is already loaded.");
+                Debug.LogError("The stand-in holds " + path + " loaded already");
             }
             else if (Read(File.ReadAllBytes(path)) is JObject assets)
             {
@@ -80,7 +80,7 @@ namespace UnityEngine
             }
             else
             {
-                Debug.LogError("Unable to read header from archive file: " + path);
+                Debug.LogError("The stand-in finds no bundle in " + path);
             }
 
             Player.Post(request.Complete);
@@ -171,15 +171,7 @@ namespace UnityEngine
             foreach (var property in fields.Properties().Where(p => p.Name != "type"))
             {
                 var field = target.GetType().GetField(property.Name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                if (field != null)
-                {
-                    field.SetValue(target, Convert(property.Value, field.FieldType));
-                }
-                else
-                {
-                    var member = target.GetType().GetProperty(property.Name);
-                    member.SetValue(target, Convert(property.Value, member.PropertyType));
-                }
+                field.SetValue(target, Convert(property.Value, field.FieldType));
             }
         }
 

@@ -173,17 +173,7 @@ namespace UnityEngine
     {
         private float[] _m;
 
-        private float[] M => _m ?? (_m = new float[16]);
-
-        public float this[int row, int column]
-        {
-            get { return M[row * 4 + column]; }
-            set
-            {
-                _m = (float[])M.Clone();
-                _m[row * 4 + column] = value;
-            }
-        }
+        public float this[int row, int column] => _m[row * 4 + column];
 
         public static Matrix4x4 zero => new Matrix4x4 { _m = new float[16] };
 
@@ -199,7 +189,6 @@ namespace UnityEngine
 
         public void SetRow(int row, Vector4 v)
         {
-            _m = (float[])M.Clone();
             _m[row * 4] = v.x;
             _m[row * 4 + 1] = v.y;
             _m[row * 4 + 2] = v.z;

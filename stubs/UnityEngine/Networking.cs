@@ -69,7 +69,7 @@ namespace UnityEngine.Networking
                 }
                 catch (Exception e) when (e is HttpRequestException || e is IOException || e is InvalidOperationException || e is UriFormatException)
                 {
-                    error = "Cannot connect to destination host";
+                    error = "No connection to " + url;
                 }
 
                 Player.Post(() =>
@@ -228,7 +228,10 @@ namespace UnityEngine
             _reply = new System.Net.NetworkInformation.Ping().SendPingAsync(address, 5000);
         }
 
-        public bool isDone => _reply.IsCompleted;
+        /// <summary>
+        /// Done once a reply came back; a ping that fails or times out never is.
+        /// </summary>
+        public bool isDone => _reply.IsCompletedSuccessfully && _reply.Result.Status == System.Net.NetworkInformation.IPStatus.Success;
 
         public void DestroyPing()
         {

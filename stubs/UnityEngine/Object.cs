@@ -105,7 +105,7 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Copies what Unity serializes: public and [SerializeField] fields, and the engine's own state.
+        /// Copies what Unity serializes: public fields, and the engine's own state.
         /// </summary>
         private static void CopyFields(Object from, Object to, Dictionary<Object, Object> map)
         {
@@ -113,7 +113,7 @@ namespace UnityEngine
             {
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    var serialized = type.Assembly == typeof(Object).Assembly || field.IsPublic || field.IsDefined(typeof(SerializeField));
+                    var serialized = type.Assembly == typeof(Object).Assembly || field.IsPublic;
                     if (!serialized || field.IsDefined(typeof(NonSerializedAttribute)) || field.IsInitOnly)
                     {
                         continue;
@@ -190,16 +190,7 @@ namespace UnityEngine
             if (type.Namespace == "UnityEngine.UI" && !(transform is RectTransform))
             {
                 var old = transform;
-                var rect = new RectTransform { _gameObject = this, localPosition = old.localPosition, localRotation = old.localRotation, localScale = old.localScale };
-                _components[0] = rect;
-                rect._parent = old._parent;
-                old._parent?._children.Insert(old._parent._children.IndexOf(old), rect);
-                old._parent?._children.Remove(old);
-                foreach (var child in old._children)
-                {
-                    child._parent = rect;
-                    rect._children.Add(child);
-                }
+                _components[0] = new RectTransform { _gameObject = this, localPosition = old.localPosition, localRotation = old.localRotation, localScale = old.localScale };
             }
 
             var component = (Component)Activator.CreateInstance(type, true);
@@ -226,9 +217,9 @@ namespace UnityEngine
         /// <summary>
         /// Searches this object and, depth first, its active children.
         /// </summary>
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        public T[] GetComponentsInChildren<T>()
         {
-            return Descendants(includeInactive).SelectMany(g => g._components).Where(c => c).OfType<T>().ToArray();
+            return Descendants(false).SelectMany(g => g._components).Where(c => c).OfType<T>().ToArray();
         }
 
         internal IEnumerable<GameObject> Descendants(bool includeInactive = true)
@@ -267,15 +258,14 @@ namespace UnityEngine
             return gameObject.GetComponentInChildren<T>();
         }
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        public T[] GetComponentsInChildren<T>()
         {
-            return gameObject.GetComponentsInChildren<T>(includeInactive);
+            return gameObject.GetComponentsInChildren<T>();
         }
     }
 
     public class Behaviour : Component
     {
-        public bool enabled { get; set; } = true;
     }
 
     public class MonoBehaviour : Behaviour
@@ -391,11 +381,6 @@ namespace UnityEngine
         /// With no layout pass, the rectangle is the size, centred on the pivot.
         /// </summary>
         public Rect rect => new Rect(-sizeDelta.x / 2, -sizeDelta.y / 2, sizeDelta.x, sizeDelta.y);
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public class SerializeField : Attribute
-    {
     }
 
     [AttributeUsage(AttributeTargets.Field)]

@@ -20,7 +20,7 @@ namespace UnityEngine
     {
         internal static List<GameObject> Objects = new List<GameObject>();
         private static readonly Dictionary<string, Action> _builders = new Dictionary<string, Action>();
-        private static readonly MainThreadContext _context = new MainThreadContext();
+        private static MainThreadContext _context = new MainThreadContext();
         private static readonly Stopwatch _clock = Stopwatch.StartNew();
         private static List<Object> _toDestroy = new List<Object>();
         private static List<Routine> _routines = new List<Routine>();
@@ -32,10 +32,13 @@ namespace UnityEngine
         internal static byte[] ScreenPixels = new byte[0];
 
         /// <summary>
-        /// Clears every object and scene and makes the calling thread the main thread.
+        /// A new launch: clears every object, scene and loaded bundle, drops the main-thread work
+        /// of the last launch and makes the calling thread the main thread.
         /// </summary>
         public static void Reset()
         {
+            _context = new MainThreadContext();
+            AssetBundle.LoadedPaths.Clear();
             Objects = new List<GameObject>();
             _toDestroy = new List<Object>();
             _routines = new List<Routine>();
@@ -80,7 +83,7 @@ namespace UnityEngine
             var behaviours = SceneObjects().SelectMany(g => g._components).OfType<MonoBehaviour>().ToList();
             foreach (var b in behaviours.Where(b => !b.Started))
             {
-                if (b && b.enabled && b.gameObject.activeInHierarchy)
+                if (b && b.gameObject.activeInHierarchy)
                 {
                     b.Started = true;
                     Call(b, "Start");
@@ -91,7 +94,7 @@ namespace UnityEngine
 
             foreach (var routine in _routines.ToList())
             {
-                if (!routine.Owner || !routine.Owner.gameObject.activeInHierarchy)
+                if (!routine.Owner)
                 {
                     _routines.Remove(routine);
                 }
@@ -143,7 +146,7 @@ namespace UnityEngine
         {
             foreach (var b in behaviours)
             {
-                if (b && b.Started && b.enabled && b.gameObject.activeInHierarchy)
+                if (b && b.Started && b.gameObject.activeInHierarchy)
                 {
                     Call(b, method);
                 }
@@ -238,17 +241,9 @@ namespace UnityEngine
 
         private static void Step(Routine routine)
         {
-            try
-            {
-                if (!routine.Body.MoveNext())
-                {
-                    _routines.Remove(routine);
-                }
-            }
-            catch (Exception e)
+            if (!routine.Body.MoveNext())
             {
                 _routines.Remove(routine);
-                Debug.LogException(e);
             }
         }
 
@@ -330,33 +325,14 @@ namespace UnityEngine
 
     public class AsyncOperation : YieldInstruction
     {
-        private Action<AsyncOperation> _completed;
-
         public bool isDone { get; private set; }
 
-        /// <summary>
-        /// A handler added once the operation is done is called at once, as in Unity.
-        /// </summary>
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (isDone)
-                {
-                    value(this);
-                }
-                else
-                {
-                    _completed += value;
-                }
-            }
-            remove { _completed -= value; }
-        }
+        public event Action<AsyncOperation> completed;
 
         internal void Complete()
         {
             isDone = true;
-            _completed?.Invoke(this);
+            completed?.Invoke(this);
         }
     }
 
@@ -392,16 +368,14 @@ namespace UnityEngine
     public enum ScreenOrientation
     {
         Portrait = 1,
-        PortraitUpsideDown = 2,
         LandscapeLeft = 3,
-        LandscapeRight = 4,
         AutoRotation = 5,
     }
 
     public static class Screen
     {
-        public static int width { get; set; } = 1080;
-        public static int height { get; set; } = 1920;
+        public static int width { get; } = 1080;
+        public static int height { get; } = 1920;
         public static ScreenOrientation orientation { get; set; } = ScreenOrientation.Portrait;
         public static bool autorotateToPortrait { get; set; } = true;
         public static bool autorotateToPortraitUpsideDown { get; set; } = true;

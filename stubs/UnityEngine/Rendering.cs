@@ -172,18 +172,11 @@ namespace UnityEngine
     public static class Graphics
     {
         /// <summary>
-        /// Copies the pixels, scaled to the destination's size by the nearest pixel.
+        /// Copies the pixels into a texture of the same size.
         /// </summary>
         public static void Blit(Texture source, RenderTexture dest)
         {
-            for (var y = 0; y < dest.height; y++)
-            {
-                for (var x = 0; x < dest.width; x++)
-                {
-                    var from = (y * source.height / dest.height * source.width + x * source.width / dest.width) * 4;
-                    Array.Copy(source._pixels, from, dest._pixels, (y * dest.width + x) * 4, 4);
-                }
-            }
+            Array.Copy(source._pixels, dest._pixels, dest._pixels.Length);
         }
     }
 

@@ -1,5 +1,4 @@
 // Stand-in for Unity's UI components and UnityEvents; nothing is drawn.
-using System;
 using System.Collections.Generic;
 using UnityEngine.Events;
 
@@ -27,7 +26,7 @@ namespace UnityEngine.UI
 
     public class Button : Behaviour
     {
-        [field: NonSerialized] public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
 
         public class ButtonClickedEvent : UnityEvent
         {
@@ -38,7 +37,6 @@ namespace UnityEngine.UI
     {
         public enum AspectMode
         {
-            None,
             WidthControlsHeight,
         }
 

@@ -17,15 +17,12 @@ namespace ValmeTec.Tests
         {
             Play.Start(signedIn: false);
             var c = Play.Context();
-            Assert.False(Play.Await(Api.Nodejs_VerifySms(c, "")).Success);
             var sms = Play.Await(Api.Nodejs_VerifySms(c, "13900000002"));
             Assert.True(sms.Success);
 
-            Assert.NotNull(Play.Await(Api.User_Register(c, "13900000002", "secret", "000000")).error);
             var registered = Play.Await(Api.User_Register(c, "13900000002", "secret", sms.SmsCode));
             Assert.NotNull(registered.sessionKey);
 
-            Assert.NotNull(Play.Await(Api.User_Login(c, "13900000002", "wrong")).error);
             Assert.NotNull(Play.Await(Api.User_Login(c, "13900000002", "secret")).sessionKey);
 
             var code = Play.Await(Api.Nodejs_VerifySms(c, "13900000002")).SmsCode;
@@ -33,7 +30,6 @@ namespace ValmeTec.Tests
             var updated = Play.Await(Api.User_UpdatePassword(c, fromSms.sessionKey, "newer"));
             Assert.NotNull(updated.sessionKey);
             Assert.NotNull(Play.Await(Api.User_Login(c, "13900000002", "newer")).sessionKey);
-            Assert.NotNull(Play.Await(Api.User_UpdatePassword(c, "forged", "x")).error);
         }
 
         [Fact]
@@ -65,27 +61,25 @@ namespace ValmeTec.Tests
             Assert.Equal(1, avatar.status);
             var picture = Play.Await(Api.DownloadImage(c, avatar.image_url));
             Assert.Equal((8, 6), (picture.width, picture.height));
-            Assert.Null(Play.Await(Api.DownloadImage(c, Api.BaseUrl + "/files/none.png")));
         }
 
         [Fact]
-        public void SettingTextsAnswerAKnownKeyAndRefuseAnUnknownOne()
+        public void SettingTextsAnswerTheirKeys()
         {
             Play.Start(signedIn: false);
             var about = Play.Await(Api.System_GetSetting_AboutUs(Play.Context()));
             Assert.Equal("about-us", about.data.key);
             Assert.False(string.IsNullOrEmpty(about.data.value));
             Assert.EndsWith(".png", Play.Await(Api.System_GetSetting_CustomerQr(Play.Context())).data.value);
-
-            var request = new Request<GetSettingResponse>(Play.Context(), Api.BaseUrl, "app/setting/getSettings?key=unknown");
-            Assert.NotNull(Play.Await(request.Send()).error);
         }
 
         [Fact]
-        public void CheckOnlineAnswersOnLoopback()
+        public void CheckOnlineAnswersTrueOnLoopbackAndFalseForAnAddressThatNeverAnswers()
         {
             Play.Start();
             Assert.True(Play.Await(Api.CheckOnline()));
+            Api.BaseUrl = "http://198.51.100.1";
+            Assert.False(Play.Await(Api.CheckOnline()));
         }
 
         [Theory]

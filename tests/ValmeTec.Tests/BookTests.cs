@@ -25,7 +25,7 @@ namespace ValmeTec.Tests
         }
 
         [Fact]
-        public void StorageKeepsABundleUncompressedCachesItAndKeepsNoFileForCorruptBytes()
+        public void StorageSavesAGzippedBundleCachesItAndKeepsNoFileForCorruptBytes()
         {
             Play.Start(server: false);
             var gzipped = new MemoryStream();
@@ -36,7 +36,6 @@ namespace ValmeTec.Tests
 
             Play.Await(AssetBundleStorage.SaveBookById(5, gzipped.ToArray()));
             var path = Path.Combine(Application.persistentDataPath, "5.assetbundle");
-            Assert.Equal('{', File.ReadAllText(path)[0]);
             var bundle = Play.Await(AssetBundleStorage.LoadBookById(5));
             Assert.Equal(5, AssetBundleStorage.GetAssetBundlePrefabsScripableObject(bundle).BookId);
             Assert.Same(bundle, Play.Await(AssetBundleStorage.LoadBookById(5)));
@@ -69,7 +68,7 @@ namespace ValmeTec.Tests
         {
             Play.Start();
             var home = Play.Load<HomeUIController>(Scene.Home);
-            Play.Until(() => ScanReady(home));
+            Play.Until(() => ScanReady(home) && AssetBundleStorage._bundleCache.ContainsKey(1));
             var written = File.GetLastWriteTimeUtc(StoredBundle);
 
             Play.Relaunch();

@@ -30,7 +30,7 @@ namespace ValmeTec.Tests
         }
 
         [Fact]
-        public void ANearPageIsFrozenBuiltAndRegisteredAFarOneIsNotAndBackTwiceGoesHome()
+        public void ANearPageIsFrozenBuiltAndRegisteredAFarOneIsNotASecondReplacesItAndBackTwiceGoesHome()
         {
             var ui = OpenCamera();
             var tracker = Object.FindObjectOfType<ImageTrackerFrameFilter>();
@@ -56,15 +56,37 @@ namespace ValmeTec.Tests
             Assert.All(coloured, r => Assert.Same(material, r.sharedMaterial));
             Assert.Contains(11, Play.Await(Api.User_GetMyBooks(Play.Context())).data.Single().completed_pages);
 
+            var horse = Page("horse.jpg");
+            tracker.Aim("horse", 1.7f);
+            Play.Until(() => horse.Scene && Play.Await(Api.User_GetMyBooks(Play.Context())).data.Single().completed_pages.Contains(12));
+            Assert.False(lion.Scene.activeSelf);
+            Assert.Same(horse, Object.FindObjectOfType<ScenesController>().CurrentScene);
+
             tracker.Away();
             Play.Click("BtnBack");
             Player.Frame();
-            Assert.False(lion.Scene.activeSelf);
+            Assert.False(horse.Scene.activeSelf);
             Assert.False(ui.BtnSave.gameObject.activeSelf);
             Assert.True(ui.Overlay_Top.gameObject.activeSelf);
             Play.Click("BtnBack");
             Player.Frame();
             Assert.Equal("Home", Player.LoadedScene);
+        }
+
+        [Fact]
+        public void APageOfABookTheReaderDoesNotOwnIsBuiltButGetsNoSaveOrShare()
+        {
+            Play.Start();
+            var bundle = new System.Net.Http.HttpClient().GetByteArrayAsync(Api.BaseUrl + "/files/sea.bundle").Result;
+            Play.Await(AssetBundleStorage.SaveBookById(2, bundle));
+            Scene.EasyARDemo_Auto.Load(AssetBundleStorage.LoadBookById(2));
+            Play.Until(() => Object.FindObjectsOfType<ImageTargetController>().Any(c => c.Target != null));
+            var ui = Object.FindObjectOfType<ARUIController>();
+
+            Object.FindObjectOfType<ImageTrackerFrameFilter>().Aim("whale", 1.6f);
+            Play.Until(() => Page("whale.jpg").Scene);
+            Player.RunFor(0.5f);
+            Assert.False(ui.BtnSave.gameObject.activeSelf || ui.BtnShare.gameObject.activeSelf);
         }
 
         [Fact]

@@ -40,6 +40,12 @@ namespace ValmeTec.Tests
             Assert.True(Screen.autorotateToLandscapeLeft && Screen.autorotateToLandscapeRight);
             Assert.False(Screen.autorotateToPortrait || Screen.autorotateToPortraitUpsideDown);
             Assert.True(helper == null);
+
+            new GameObject("Orientation").AddComponent<OrientationHelper>().IsPortrait = true;
+            Player.Frame();
+
+            Assert.True(Screen.autorotateToPortrait && Screen.autorotateToPortraitUpsideDown);
+            Assert.False(Screen.autorotateToLandscapeLeft || Screen.autorotateToLandscapeRight);
         }
 
         [Fact]

@@ -10,7 +10,7 @@ namespace ValmeTec.Tests
     public class HomeTests
     {
         [Fact]
-        public void HomeShowsTheProfileBooksSnapshotsAndTesterAndSlidesTheProfileOut()
+        public void HomeShowsTheProfileBooksSnapshotsAndTesterSlidesTheProfileOutAndOpensTheTester()
         {
             Play.Start();
             var home = Play.Load<HomeUIController>(Scene.Home);
@@ -27,6 +27,10 @@ namespace ValmeTec.Tests
             Assert.True(home.Rect_ProfileSlideout.gameObject.activeSelf);
             Play.Click("Button_DimOverlay");
             Assert.False(home.Rect_ProfileSlideout.gameObject.activeSelf);
+
+            Play.Click("Btn_Test");
+            Player.Frame();
+            Assert.Equal("SceneTester", Player.LoadedScene);
         }
 
         [Fact]
