@@ -77,8 +77,9 @@ namespace ValmeTec.Tests
         public void APageOfABookTheReaderDoesNotOwnIsBuiltButGetsNoSaveOrShare()
         {
             Play.Start();
-            var bundle = new System.Net.Http.HttpClient().GetByteArrayAsync(Api.BaseUrl + "/files/sea.bundle").Result;
-            Play.Await(AssetBundleStorage.SaveBookById(2, bundle));
+            var download = Api.DownloadAssetBundle(Play.Context(), Api.BaseUrl + "/files/sea.bundle");
+            Play.Await(download.Task);
+            Play.Await(AssetBundleStorage.SaveBookById(2, download.DownloadHandlerBuffer.data));
             Scene.EasyARDemo_Auto.Load(AssetBundleStorage.LoadBookById(2));
             Play.Until(() => Object.FindObjectsOfType<ImageTargetController>().Any(c => c.Target != null));
             var ui = Object.FindObjectOfType<ARUIController>();
