@@ -100,7 +100,12 @@ public class AssetBundleStorage
         // Bridges the Unity async operation to a Task so callers can await it.
         task.completed += p => tcs.SetResult(true);
         await tcs.Task;
-        // Two overlapping calls for the same id can both reach here, and Add throws on the second.
+        // Two overlapping calls for the same id can both reach here; the one that ends first is kept.
+        if (_bundleCache.ContainsKey(bookId))
+        {
+            return _bundleCache[bookId];
+        }
+
         _bundleCache.Add(bookId, task.assetBundle);
 
         return task.assetBundle;

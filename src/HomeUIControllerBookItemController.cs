@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Assets.ValmeTec;
@@ -23,7 +24,7 @@ public class HomeUIControllerBookItemController : MonoBehaviour
     /// Work queued from task continuations, which may run off the main thread, and executed here on
     /// the main thread where Unity objects can be touched.
     /// </summary>
-    readonly Queue<Action> _actions = new Queue<Action>();
+    readonly ConcurrentQueue<Action> _actions = new ConcurrentQueue<Action>();
 
     /// <summary>
     /// Size reference for the progress overlay is the parent's rect, not this object's.
@@ -32,9 +33,9 @@ public class HomeUIControllerBookItemController : MonoBehaviour
 
     private void Update()
     {
-        while (_actions.Count > 0)
+        while (_actions.TryDequeue(out var action))
         {
-            _actions.Dequeue().Invoke();
+            action.Invoke();
         }
     }
 

@@ -234,10 +234,16 @@ public class SceneTester : MonoBehaviour
         _downloading = true;
         Txt_Loading.text = "";
         Txt_Loading.gameObject.SetActive(true);
-        await download.Task;
-        await AssetBundleStorage.SaveBookById(id, download.DownloadHandlerBuffer.data);
-        _unityWebRequest = null;
-        _downloading = false;
-        Txt_Loading.gameObject.SetActive(false);
+        try
+        {
+            await download.Task;
+            await AssetBundleStorage.SaveBookById(id, download.DownloadHandlerBuffer.data);
+        }
+        finally
+        {
+            _unityWebRequest = null;
+            _downloading = false;
+            Txt_Loading.gameObject.SetActive(false);
+        }
     }
 }

@@ -31,14 +31,15 @@ public class ScreenshotViewerUIController : MonoBehaviour
         }
 
         Btn_Delete.onClick.AddListener(BtnDeleteOnClick);
-        Btn_Download.onClick.AddListener(BtnDownloadOnClick);
-        Btn_Share.onClick.AddListener(BtnShareOnClick);
         Btn_Back.onClick.AddListener(BtnBackOnClick);
 
         _texture = await Api.DownloadImage(this, _screenshotItem.image_url);
         // Fits the image's aspect ratio to the downloaded texture's width and height.
         Img_Main.GetComponent<AspectRatioFitter>().aspectRatio = (float)_texture.width / _texture.height;
         Img_Main.texture = _texture;
+        // Saving and sharing wait for the image they encode.
+        Btn_Download.onClick.AddListener(BtnDownloadOnClick);
+        Btn_Share.onClick.AddListener(BtnShareOnClick);
     }
 
     private void BtnBackOnClick()

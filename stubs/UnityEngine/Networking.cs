@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         public const string kHttpVerbGET = "GET";
         public const string kHttpVerbPOST = "POST";
@@ -29,6 +29,13 @@ namespace UnityEngine.Networking
         public void SetRequestHeader(string name, string value)
         {
             _headers[name] = value;
+        }
+
+        /// <summary>
+        /// Nothing is held outside the managed heap here, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         /// <summary>
@@ -229,9 +236,14 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Done once a reply came back; a ping that fails or times out never is.
+        /// Done once the ping has ended, whether a reply came back or not.
         /// </summary>
-        public bool isDone => _reply.IsCompletedSuccessfully && _reply.Result.Status == System.Net.NetworkInformation.IPStatus.Success;
+        public bool isDone => _reply.IsCompleted;
+
+        /// <summary>
+        /// The round trip in milliseconds, or -1 when no reply came back.
+        /// </summary>
+        public int time => _reply.IsCompletedSuccessfully && _reply.Result.Status == System.Net.NetworkInformation.IPStatus.Success ? (int)_reply.Result.RoundtripTime : -1;
 
         public void DestroyPing()
         {

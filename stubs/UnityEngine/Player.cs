@@ -29,6 +29,12 @@ namespace UnityEngine
 
         public static string LoadedScene { get; private set; }
         public static bool QuitRequested { get; set; }
+
+        /// <summary>
+        /// True while the frame is drawn: only then is the screen's buffer there to read.
+        /// </summary>
+        internal static bool Drawing;
+
         internal static byte[] ScreenPixels = new byte[0];
 
         /// <summary>
@@ -98,7 +104,7 @@ namespace UnityEngine
                 {
                     _routines.Remove(routine);
                 }
-                else if (!(routine.Body.Current is AsyncOperation op) || op.isDone)
+                else if (routine.Body.Current is AsyncOperation op ? op.isDone : !(routine.Body.Current is WaitForEndOfFrame))
                 {
                     Step(routine);
                 }
@@ -155,6 +161,13 @@ namespace UnityEngine
 
         private static void EndOfFrame()
         {
+            Drawing = true;
+            foreach (var routine in _routines.Where(r => r.Owner && r.Body.Current is WaitForEndOfFrame).ToList())
+            {
+                Step(routine);
+            }
+
+            Drawing = false;
             var destroying = _toDestroy;
             _toDestroy = new List<Object>();
             foreach (var obj in destroying)
@@ -320,6 +333,13 @@ namespace UnityEngine
     }
 
     public class Coroutine : YieldInstruction
+    {
+    }
+
+    /// <summary>
+    /// Resumes a coroutine once the frame is drawn, before the next one starts.
+    /// </summary>
+    public sealed class WaitForEndOfFrame : YieldInstruction
     {
     }
 

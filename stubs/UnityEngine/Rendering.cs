@@ -115,10 +115,17 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Copies from the screen's buffer, which nothing draws into.
+        /// Copies from the screen's buffer, which nothing draws into; outside the frame's drawing
+        /// there is no buffer to read, and nothing is copied.
         /// </summary>
         public void ReadPixels(Rect source, int destX, int destY)
         {
+            if (!Player.Drawing)
+            {
+                Debug.LogError("ReadPixels: the screen can be read only while a frame is drawn");
+                return;
+            }
+
             var screen = Player.ScreenPixels;
             if (screen.Length != Screen.width * Screen.height * 4)
             {

@@ -30,6 +30,11 @@ namespace ValmeTec.Tests
             var updated = Play.Await(Api.User_UpdatePassword(c, fromSms.sessionKey, "newer"));
             Assert.NotNull(updated.sessionKey);
             Assert.NotNull(Play.Await(Api.User_Login(c, "13900000002", "newer")).sessionKey);
+
+            // A number in international form and a password with a quote and a backslash.
+            var plusCode = Play.Await(Api.Nodejs_VerifySms(c, "+8613900000003")).SmsCode;
+            Assert.NotNull(Play.Await(Api.User_Register(c, "+8613900000003", "say \"hi\" \\", plusCode)).sessionKey);
+            Assert.NotNull(Play.Await(Api.User_Login(c, "+8613900000003", "say \"hi\" \\")).sessionKey);
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using Assets.ValmeTec;
@@ -97,11 +98,24 @@ namespace ValmeTec.Tests
             Object.FindObjectOfType<ImageTrackerFrameFilter>().Aim("horse", 1.7f);
             Play.Until(() => ui.BtnSave.gameObject.activeSelf);
 
-            Assert.Matches("Share sheet .*: image/jpg content://media/", Play.ClickPrinting("BtnShare"));
-            Play.Click("BtnSave");
-            Play.Until(() => ui.Screenshot_Preview.texture);
-            Assert.False(ui.BtnBack.gameObject.activeSelf);
-            Play.Until(() => ui.BtnSave.gameObject.activeSelf);
+            var stderr = Console.Error;
+            var errors = new StringWriter();
+            Console.SetError(errors);
+            try
+            {
+                Assert.Matches("Share sheet .*: image/jpg content://media/", Play.ClickPrinting("BtnShare"));
+                Play.Click("BtnSave");
+                Play.Until(() => ui.Screenshot_Preview.texture);
+                Assert.False(ui.BtnBack.gameObject.activeSelf);
+                Play.Until(() => ui.BtnSave.gameObject.activeSelf);
+            }
+            finally
+            {
+                Console.SetError(stderr);
+            }
+
+            // Both read the screen at the end of a frame, while it is drawn.
+            Assert.DoesNotContain("ReadPixels", errors.ToString());
 
             Assert.False(ui.Screenshot_Preview.gameObject.activeSelf);
             var snapshots = Play.Await(Api.User_GetMyScreenshots(Play.Context())).data.Single().screenshot;

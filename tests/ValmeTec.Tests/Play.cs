@@ -97,7 +97,8 @@ namespace ValmeTec.Tests
         }
 
         /// <summary>
-        /// What clicking the button prints, as the phone stand-in's share sheet and toasts.
+        /// What clicking the button prints by the end of that frame, as the phone stand-in's share
+        /// sheet and toasts.
         /// </summary>
         public static string ClickPrinting(string path)
         {
@@ -107,6 +108,7 @@ namespace ValmeTec.Tests
             try
             {
                 Click(path);
+                Player.Frame();
             }
             finally
             {

@@ -92,9 +92,9 @@ namespace Assets.ValmeTec.UIControllers
             BtnSave.gameObject.SetActive(false);
             BtnBack.gameObject.SetActive(false);
 
-            // Waits roughly one frame at 60 fps so the hidden buttons are gone from the
-            // framebuffer before ReadPixels copies it.
-            await Task.Delay(16);
+            // Waits for the end of the frame, when the hidden buttons are gone from the
+            // framebuffer and ReadPixels can copy it.
+            await new WaitForEndOfFrame().Task(this);
 
             Texture2D tex = new Texture2D(Screen.width, Screen.height);
             tex.ReadPixels(new Rect(0, 0, Screen.width, Screen.height), 0, 0);
@@ -135,6 +135,7 @@ namespace Assets.ValmeTec.UIControllers
 
             Screenshot_Preview.gameObject.SetActive(false);
             Screenshot_Preview.texture = null;
+            Destroy(tex);
 
             BtnShare.gameObject.SetActive(true);
             BtnSave.gameObject.SetActive(true);
@@ -156,12 +157,13 @@ namespace Assets.ValmeTec.UIControllers
             await SaveImage();
         }
 
-        private void BtnShareOnClick()
+        private async void BtnShareOnClick()
         {
             AndroidJavaObject currentActivity = new AndroidJavaClass("com.unity3d.player.UnityPlayer").GetStatic<AndroidJavaObject>("currentActivity");
 
             // Captures the screen as it is, so the share and save buttons may appear in the shared
             // image.
+            await new WaitForEndOfFrame().Task(this);
             Texture2D image = new Texture2D(Screen.width, Screen.height);
             image.ReadPixels(new Rect(0, 0, Screen.width, Screen.height), 0, 0);
             image.Apply();
@@ -169,6 +171,7 @@ namespace Assets.ValmeTec.UIControllers
 
             //converttobyte
             byte[] _bytes = image.EncodeToJPG();
+            Destroy(image);
             AndroidJavaObject bitmapFactory = new AndroidJavaClass("android.graphics.BitmapFactory");
             AndroidJavaObject bitmap = bitmapFactory.CallStatic<AndroidJavaObject>("decodeByteArray", _bytes, 0, _bytes.Length);
             // The random five-digit suffix is not checked against existing names, so names can

@@ -1,5 +1,6 @@
 using Assets.ValmeTec.Web;
 using Assets.ValmeTec.Web.DataTypes;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -34,7 +35,7 @@ namespace Assets.ValmeTec.UIControllers
         /// Work posted from download continuations, which may run off the main thread, so Unity
         /// objects are touched only when Update drains this queue.
         /// </summary>
-        private Queue<System.Action> _actions = new Queue<System.Action>();
+        private ConcurrentQueue<System.Action> _actions = new ConcurrentQueue<System.Action>();
 
         public Button Button_ProfileInfoPanel;
 
@@ -287,9 +288,9 @@ namespace Assets.ValmeTec.UIControllers
         private void Update()
         {
             // Runs every queued action in the same frame, including any queued while draining.
-            while (_actions.Count > 0)
+            while (_actions.TryDequeue(out var action))
             {
-                _actions.Dequeue()?.Invoke();
+                action?.Invoke();
             }
         }
 

@@ -10,9 +10,9 @@ namespace Assets.ValmeTec.Web
 {
     public static class Api
     {
-        public const string PublicUrl = "http://android.appservice.example";
+        public const string PublicUrl = "https://android.appservice.example";
 
-        public static string BaseUrl = "http://android.appservice.example";
+        public static string BaseUrl = "https://android.appservice.example";
 
         private class ValidateResponse
         {
@@ -39,8 +39,10 @@ namespace Assets.ValmeTec.Web
                     }
                 }
 
-                Debug.Log("Online");
-                return true;
+                var online = ping.time >= 0;
+                ping.DestroyPing();
+                Debug.Log(online ? "Online" : "Offline");
+                return online;
             }
             catch (System.Exception)
             {
@@ -90,8 +92,8 @@ namespace Assets.ValmeTec.Web
 
         public static async Task<NodeJsSmsResponse> Nodejs_VerifySms(MonoBehaviour context, string phonenumber)
         {
-            UnityWebRequest req = new UnityWebRequest();
-            req.url = BaseUrl + "/api/verifySms?phoneNumber=" + phonenumber;
+            using UnityWebRequest req = new UnityWebRequest();
+            req.url = BaseUrl + "/api/verifySms?phoneNumber=" + System.Uri.EscapeDataString(phonenumber);
             req.downloadHandler = new DownloadHandlerBuffer();
 
             System.Diagnostics.Stopwatch stopwatch = new System.Diagnostics.Stopwatch();
@@ -175,7 +177,7 @@ namespace Assets.ValmeTec.Web
                 new MultipartFormFileSection("avatar_img", bitmap.EncodeToJPG(), UnityEngine.Random.Range(1000, 9999) + ".jpg", "image/jpeg")
             };
 
-            var req = UnityWebRequest.Post(BaseUrl + "/app/user/avatar", forms);
+            using var req = UnityWebRequest.Post(BaseUrl + "/app/user/avatar", forms);
             req.SetRequestHeader("sessionkey", MyPlayerPrefs.SessionKey.Get());
             req.downloadHandler = new DownloadHandlerBuffer();
             await req.SendWebRequest().Task(context);
@@ -261,7 +263,7 @@ namespace Assets.ValmeTec.Web
                 new MultipartFormFileSection("screenshot_img", bitmap.EncodeToJPG(), UnityEngine.Random.Range(1000, 9999) + ".jpg", "image/jpeg")
             };
 
-            var req = UnityWebRequest.Post(BaseUrl + "/app/book/screenshot", forms);
+            using var req = UnityWebRequest.Post(BaseUrl + "/app/book/screenshot", forms);
             req.SetRequestHeader("sessionkey", MyPlayerPrefs.SessionKey.Get());
             req.downloadHandler = new DownloadHandlerBuffer();
             await req.SendWebRequest().Task(context);
@@ -282,7 +284,7 @@ namespace Assets.ValmeTec.Web
 
         public static async Task<Texture2D> DownloadImage(MonoBehaviour context, string imageUrl)
         {
-            UnityWebRequest req = new UnityWebRequest();
+            using UnityWebRequest req = new UnityWebRequest();
             req.url = imageUrl;
             var handler = new DownloadHandlerTexture();
             req.downloadHandler = handler;
@@ -320,7 +322,7 @@ namespace Assets.ValmeTec.Web
 	                UnityEngine.Debug.LogError(req.error + ": " + url);
 	            }
             	return;
-            });
+            }, TaskScheduler.FromCurrentSynchronizationContext());
 			
             return new AssetBundleDownload
             {

@@ -28,7 +28,7 @@ namespace Assets.ValmeTec.Web
 
         public async Task<T> Send()
         {
-            UnityWebRequest req = new UnityWebRequest();
+            using UnityWebRequest req = new UnityWebRequest();
             req.url = BaseUrl + "/" + Url;
             req.downloadHandler = new DownloadHandlerBuffer();
             if (SessionKey != null)
@@ -41,8 +41,8 @@ namespace Assets.ValmeTec.Web
                 foreach (var item in PostData)
                 {
                     b.Append("\"").Append(item.Key)
-                        .Append("\":\"").Append(item.Value)
-                        .Append("\",");
+                        .Append("\":").Append(JsonConvert.ToString(item.Value))
+                        .Append(",");
                 }
                 b.Length -= 1;
                 b.Append("}");
