@@ -14,7 +14,7 @@ public class AssetBundleStorage
     /// </summary>
     public static Dictionary<int, AssetBundle> _bundleCache = new Dictionary<int, AssetBundle>();
 
-    public static AssetBundleScriptableObject GetAssetBundlePrefabsScripableObject(AssetBundle bundle)
+    public static AssetBundleScriptableObject GetAssetBundlePrefabsScriptableObject(AssetBundle bundle)
     {
         // Throws if the bundle has no asset ending in "list.asset".
         var path = bundle.GetAllAssetNames().First(p => p.EndsWith("list.asset"));

@@ -165,7 +165,7 @@ public class SceneTester : MonoBehaviour
                 // If the bundle is still missing or downloading, this returns null and the next
                 // line throws.
                 var bundle = await AssetBundleStorage.LoadBookById(book.id);
-                var array = AssetBundleStorage.GetAssetBundlePrefabsScripableObject(bundle).PagesPrefabs;
+                var array = AssetBundleStorage.GetAssetBundlePrefabsScriptableObject(bundle).PagesPrefabs;
                 // Matches pages to prefabs by the page's ar_image_key; throws if none matches.
                 var page = array.First(p => p.Name == item.ar_image_key).Prefab;
 

@@ -37,7 +37,7 @@ namespace ValmeTec.Tests
             Play.Await(AssetBundleStorage.SaveBookById(5, gzipped.ToArray()));
             var path = Path.Combine(Application.persistentDataPath, "5.assetbundle");
             var bundle = Play.Await(AssetBundleStorage.LoadBookById(5));
-            Assert.Equal(5, AssetBundleStorage.GetAssetBundlePrefabsScripableObject(bundle).BookId);
+            Assert.Equal(5, AssetBundleStorage.GetAssetBundlePrefabsScriptableObject(bundle).BookId);
             Assert.Same(bundle, Play.Await(AssetBundleStorage.LoadBookById(5)));
 
             Play.Await(AssetBundleStorage.SaveBookById(5, new byte[] { 1, 2, 3 }));

@@ -33,7 +33,7 @@ namespace Assets.ValmeTec.AugmentedImage
             // Searched for only when not assigned in the inspector.
             Tracker = Tracker ?? FindObjectOfType<ImageTrackerFrameFilter>();
             Root = Root ?? FindObjectOfType<WorldRootController>();
-            ScenesData = AssetBundleStorage.GetAssetBundlePrefabsScripableObject(await (System.Threading.Tasks.Task<AssetBundle>)Scene.CurrentScene.Data);
+            ScenesData = AssetBundleStorage.GetAssetBundlePrefabsScriptableObject(await (System.Threading.Tasks.Task<AssetBundle>)Scene.CurrentScene.Data);
 
             foreach (var prefabDescription in ScenesData.PagesPrefabs)
             {

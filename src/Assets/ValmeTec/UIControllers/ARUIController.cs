@@ -52,7 +52,7 @@ namespace Assets.ValmeTec.UIControllers
 
             // Subscribing here means scenes created before Start runs are never registered.
             _scenesController = FindObjectsOfType<ScenesController>().FirstOrDefault();
-            _scenesController.SceneCreated += ScenesController_SceneScreated;
+            _scenesController.SceneCreated += ScenesController_SceneCreated;
         }
 
         private void Update()
@@ -70,7 +70,7 @@ namespace Assets.ValmeTec.UIControllers
         /// Runs per created scene; the buttons appear only after the server accepts the page, so
         /// saving never uploads without a page id.
         /// </summary>
-        private async void ScenesController_SceneScreated(ScenesController scenes, SceneController scene)
+        private async void ScenesController_SceneCreated(ScenesController scenes, SceneController scene)
         {
             Rect_FrameHelper.gameObject.SetActive(false);
 

@@ -5,7 +5,7 @@ using UnityEngine.Networking;
 
 namespace Assets.ValmeTec.Web
 {
-    public static class UnityWeRequestExtensions
+    public static class UnityWebRequestExtensions
     {
         public static Task Task(this AsyncOperation async)
         {
