@@ -297,7 +297,7 @@ namespace Assets.ValmeTec.UIControllers
         private void Logout_OnClick()
         {
             // Removing the stored session key makes the next launch ask for a login.
-            PlayerPrefs.DeleteKey("SessionKey");
+            MyPlayerPrefs.SessionKey.Delete();
             Scene.Login.Load();
         }
     }

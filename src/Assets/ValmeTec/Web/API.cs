@@ -12,7 +12,7 @@ namespace Assets.ValmeTec.Web
     {
         public const string PublicUrl = "https://android.appservice.example";
 
-        public static string BaseUrl = "https://android.appservice.example";
+        public static string BaseUrl = PublicUrl;
 
         private class ValidateResponse
         {
