@@ -80,9 +80,8 @@ namespace Assets.ValmeTec
             // If nothing usable is stored, Get yields null, so start from a new T with its
             // defaults.
             if(o == null) o = new T();
-            T n = o;
-            f(n);
-            Set(n);
+            f(o);
+            Set(o);
         }
     }
     

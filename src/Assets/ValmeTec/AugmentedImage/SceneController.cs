@@ -69,20 +69,18 @@ namespace Assets.ValmeTec.AugmentedImage
 
         private void Update()
         {
-            var coloringController = _coloringController;
-
             if (_hasTarget)
             {
-                Debug.Log("Derp: " + Mathf.Round(coloringController.OnScreenSize / (Camera.main.pixelWidth * Camera.main.pixelHeight) * 100) + "%");
+                Debug.Log("Derp: " + Mathf.Round(_coloringController.OnScreenSize / (Camera.main.pixelWidth * Camera.main.pixelHeight) * 100) + "%");
             }
 
             // Freezes once the page covers more than 25% of the screen's pixels and is fully on
             // screen. On a 1920×1080 screen that is more than 518400. Freeze runs before
             // CreateScene so the meshes show the captured frame.
-            if (_hasTarget && coloringController.OnScreenSize / (Camera.main.pixelWidth * Camera.main.pixelHeight) > 25 * 0.01f
-                && coloringController.frozen == false && coloringController.InBounds)
+            if (_hasTarget && _coloringController.OnScreenSize / (Camera.main.pixelWidth * Camera.main.pixelHeight) > 25 * 0.01f
+                && _coloringController.frozen == false && _coloringController.InBounds)
             {
-                coloringController.Freeze();
+                _coloringController.Freeze();
                 CreateScene();
             }
         }
@@ -94,7 +92,6 @@ namespace Assets.ValmeTec.AugmentedImage
             if (!_hasTarget) return;
 
             GUILayout.BeginArea(new Rect(50, 50, 1000, 600));
-            var coloringController = _coloringController;
             GUIStyle style = new GUIStyle()
             {
                 normal =
@@ -106,10 +103,10 @@ namespace Assets.ValmeTec.AugmentedImage
 
             // Measured against the threshold, so 100% means the page has just reached the freeze
             // point.
-            var percentage = (coloringController.OnScreenSize / (Camera.main.pixelWidth * Camera.main.pixelHeight)) / (25 * 0.01f);
+            var percentage = (_coloringController.OnScreenSize / (Camera.main.pixelWidth * Camera.main.pixelHeight)) / (25 * 0.01f);
             GUILayout.Label("Percentage: " + Mathf.Round(percentage * 100) + "%", style);
-            GUILayout.Label("Offset: " + coloringController.UvOffset.x + ", " + coloringController.UvOffset.y, style);
-            GUILayout.Label("Size: " + coloringController.UvScale.x + ", " + coloringController.UvScale.y, style);
+            GUILayout.Label("Offset: " + _coloringController.UvOffset.x + ", " + _coloringController.UvOffset.y, style);
+            GUILayout.Label("Size: " + _coloringController.UvScale.x + ", " + _coloringController.UvScale.y, style);
 
             GUILayout.EndArea();
         }

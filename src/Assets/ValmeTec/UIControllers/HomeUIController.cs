@@ -212,7 +212,7 @@ namespace Assets.ValmeTec.UIControllers
 
                         // The download is not awaited, so snapshots fill in as they arrive; the
                         // continuation only queues work for the main thread.
-                        Api.DownloadImage(this, item2.image_url).ContinueWith((req =>
+                        Api.DownloadImage(this, item2.image_url).ContinueWith(req =>
                         {
                             _actions.Enqueue(() =>
                             {
@@ -232,7 +232,7 @@ namespace Assets.ValmeTec.UIControllers
                                 ratio.aspectRatio = result.width / (float)result.height;
                                 ratio.aspectMode = AspectRatioFitter.AspectMode.WidthControlsHeight;
                             });
-                        }));
+                        });
 
                         go.transform.SetParent(Rect_Screenshots.transform, false);
                     }

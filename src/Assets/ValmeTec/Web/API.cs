@@ -96,10 +96,7 @@ namespace Assets.ValmeTec.Web
             req.url = BaseUrl + "/api/verifySms?phoneNumber=" + System.Uri.EscapeDataString(phonenumber);
             req.downloadHandler = new DownloadHandlerBuffer();
 
-            System.Diagnostics.Stopwatch stopwatch = new System.Diagnostics.Stopwatch();
-            stopwatch.Start();
             await req.SendWebRequest().Task(context);
-            stopwatch.Stop();
 
             var txt = req.downloadHandler.text;
             if (string.IsNullOrEmpty(txt) || txt.StartsWith("<"))
