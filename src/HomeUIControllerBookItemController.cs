@@ -106,13 +106,13 @@ public class HomeUIControllerBookItemController : MonoBehaviour
 
 
         var url = Book.apk;
-        var task = Api.DownloadAssetBundle(this, url);
+        var download = Api.DownloadAssetBundle(this, url);
 
         // Polls roughly 60 times a second, easing the overlay a fifth of the way toward the target
         // height each step; at 50% progress on a 400-high parent the target is -200.
-        while (task.UnityWebRequest.isDone == false)
+        while (download.UnityWebRequest.isDone == false)
         {
-            var progress = task.UnityWebRequest.downloadProgress;
+            var progress = download.UnityWebRequest.downloadProgress;
             var rect = rectTransform.rect;
             var a = Mathf.Lerp(Rect_Overlay.sizeDelta.y, -rect.height * progress, 0.2f);
             Rect_Overlay.sizeDelta = new Vector2(0, a);
@@ -120,15 +120,15 @@ public class HomeUIControllerBookItemController : MonoBehaviour
         }
 
         // On error the overlay stays and Downloading is cleared, so the next click retries.
-        if (task.UnityWebRequest.error != null)
+        if (download.UnityWebRequest.error != null)
         {
-            Debug.LogWarning("HTTP Error: " + task.UnityWebRequest.error + "\n" + url);
+            Debug.LogWarning("HTTP Error: " + download.UnityWebRequest.error + "\n" + url);
             Downloading = false;
             return;
         }
 
         Destroy(Rect_Overlay.gameObject);
-        var bytes = task.DownloadHandlerBuffer.data;
+        var bytes = download.DownloadHandlerBuffer.data;
         await AssetBundleStorage.SaveBookById(Book.book_id, bytes);
         // The version is recorded only after the bundle is saved, so an interrupted save triggers
         // a new download.

@@ -137,9 +137,9 @@ namespace Assets.ValmeTec.AugmentedImage
             }
 
             var coloredObjects = Scene.GetComponentsInChildren<Coloring3DTarget>();
-            foreach (var coloring3Ds in coloredObjects)
+            foreach (var target in coloredObjects)
             {
-                foreach (var meshRenderer in coloring3Ds.GetComponentsInChildren<MeshRenderer>())
+                foreach (var meshRenderer in target.GetComponentsInChildren<MeshRenderer>())
                 {
                     // sharedMaterial makes every mesh use the same instance, so one update to the
                     // material repaints them all.

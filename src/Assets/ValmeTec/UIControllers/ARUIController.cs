@@ -170,10 +170,10 @@ namespace Assets.ValmeTec.UIControllers
 
 
             //converttobyte
-            byte[] _bytes = image.EncodeToJPG();
+            byte[] bytes = image.EncodeToJPG();
             Destroy(image);
             AndroidJavaObject bitmapFactory = new AndroidJavaClass("android.graphics.BitmapFactory");
-            AndroidJavaObject bitmap = bitmapFactory.CallStatic<AndroidJavaObject>("decodeByteArray", _bytes, 0, _bytes.Length);
+            AndroidJavaObject bitmap = bitmapFactory.CallStatic<AndroidJavaObject>("decodeByteArray", bytes, 0, bytes.Length);
             // The random five-digit suffix is not checked against existing names, so names can
             // repeat.
             string imgName = "Screenshot_" + Random.Range(10000, 99999) + ".jpg";
@@ -182,9 +182,9 @@ namespace Assets.ValmeTec.UIControllers
             AndroidJavaObject description = new AndroidJavaObject("java.lang.String", "ValmeTec Screenshot");
             // insertImage writes the bitmap into the phone's media store and returns its content
             // URI as a string, which is parsed below for the share intent.
-            AndroidJavaObject imgCasted = new AndroidJavaClass("android.provider.MediaStore$Images$Media").CallStatic<AndroidJavaObject>("insertImage", contentResolver, bitmap, imageName, description);
+            AndroidJavaObject imageContent = new AndroidJavaClass("android.provider.MediaStore$Images$Media").CallStatic<AndroidJavaObject>("insertImage", contentResolver, bitmap, imageName, description);
             AndroidJavaClass uriClass = new AndroidJavaClass("android.net.Uri");
-            AndroidJavaObject uriObject = uriClass.CallStatic<AndroidJavaObject>("parse", imgCasted);
+            AndroidJavaObject uriObject = uriClass.CallStatic<AndroidJavaObject>("parse", imageContent);
 
             //message
             AndroidJavaClass intentClass = new AndroidJavaClass("android.content.Intent");

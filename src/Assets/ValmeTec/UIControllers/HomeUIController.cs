@@ -203,16 +203,16 @@ namespace Assets.ValmeTec.UIControllers
 
                     // Each title's snapshots are shown in reverse of the order the server returns
                     // them.
-                    foreach (var item2 in Enumerable.Reverse(item.screenshot))
+                    foreach (var screenshot in Enumerable.Reverse(item.screenshot))
                     {
                         var go = new GameObject(item.title);
                         var butt = go.AddComponent<Button>();
-                        butt.onClick.AddListener(() => { MyScreenshotsItemClick(butt, item2); });
+                        butt.onClick.AddListener(() => { MyScreenshotsItemClick(butt, screenshot); });
                         var raw = go.AddComponent<RawImage>();
 
                         // The download is not awaited, so snapshots fill in as they arrive; the
                         // continuation only queues work for the main thread.
-                        Api.DownloadImage(this, item2.image_url).ContinueWith(req =>
+                        Api.DownloadImage(this, screenshot.image_url).ContinueWith(req =>
                         {
                             _actions.Enqueue(() =>
                             {
