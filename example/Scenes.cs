@@ -1,6 +1,7 @@
 using System.Linq;
 using Object = UnityEngine.Object;
 using System.Reflection;
+using Assets.ValmeTec;
 using Assets.ValmeTec.AugmentedImage;
 using Assets.ValmeTec.UIControllers;
 using easyar;
@@ -16,11 +17,11 @@ namespace ValmeTec.Example
     {
         public static void Register()
         {
-            Player.RegisterScene("Home", Home);
-            Player.RegisterScene("EasyARDemo_Auto", Camera);
-            Player.RegisterScene("ScreenshotViewer", ScreenshotViewer);
-            Player.RegisterScene("SceneTester", SceneTester);
-            Player.RegisterScene("About", () => new GameObject("Canvas").AddComponent<AboutUIController>());
+            Player.RegisterScene(Scene.Home.Name, Home);
+            Player.RegisterScene(Scene.EasyARDemo_Auto.Name, Camera);
+            Player.RegisterScene(Scene.ScreenshotViewer.Name, ScreenshotViewer);
+            Player.RegisterScene(Scene.SceneTester.Name, SceneTester);
+            Player.RegisterScene(Scene.About.Name, () => new GameObject("Canvas").AddComponent<AboutUIController>());
         }
 
         /// <summary>
