@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using Assets.ValmeTec;
 using Assets.ValmeTec.AugmentedImage;
@@ -108,6 +109,9 @@ namespace ValmeTec.Tests
             var tester = Play.Load<SceneTester>(Scene.SceneTester);
             Play.Until(() => Object.FindObjectsOfType<Text>().Any(t => t.text == "Under the Sea"));
             Play.ClickLabel("Farm Friends");
+            // No frame has run since the click, so the request can't be done yet, however fast the server is.
+            typeof(SceneTester).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(tester, null);
+            Assert.EndsWith("%", tester.Txt_Loading.text);
             var seen = new List<string>();
             Play.Until(() =>
             {
@@ -118,7 +122,6 @@ namespace ValmeTec.Tests
 
                 return seen.Count > 0 && !tester.Txt_Loading.gameObject.activeSelf;
             });
-            Assert.Contains(seen, t => t.EndsWith("%"));
             Assert.Contains("Unpacking", seen);
 
             Play.ClickLabel("lion.jpg");
